@@ -46,10 +46,10 @@ public static class Engine {
         }
     }
     public static string Install(string root, Entry[] entries, Dictionary<int,byte[]> payload, Action<string> log, int failAt) {
+        if(!Directory.Exists(root)) throw new IOException("La carpeta seleccionada no existe.");
         // Ending the root with exactly one separator makes the prefix test on each episode folder
         // exact.
         root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if(!Directory.Exists(root)) throw new IOException("La carpeta seleccionada no existe.");
         // Exactly five entries with five distinct episode numbers, otherwise nothing is checked or
         // written.
         if(entries.Length!=5 || entries.Select(x=>x.episodio).Distinct().Count()!=5) throw new IOException("Paquete incompleto.");
