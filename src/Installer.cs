@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 public class Entry { public int episodio; public string cartella, file, sha256, originale, originale_sha256; }
 
-public class Plan { public Entry E; public string Target, Backup, Stage; public byte[] Bytes; public bool Existed, Applied; }
+public class Plan { public Entry Entry; public string Target, Backup, Stage; public byte[] Bytes; public bool Existed, Applied; }
 
 public static class Engine {
     public static string Hash(byte[] b) {
@@ -84,7 +84,7 @@ public static class Engine {
             // A linked translation file is refused so the replace cannot write through it
             // elsewhere.
             if(File.Exists(target) && (File.GetAttributes(target)&FileAttributes.ReparsePoint)!=0) throw new IOException("Archivo de traducción enlazado no compatible.");
-            plans.Add(new Plan{E=e, Target=target, Bytes=payload[e.episodio], Existed=File.Exists(target), Backup=Path.Combine(backup, e.episodio.ToString(), e.file), Stage=Path.Combine(dir, ".TORVODEX-"+Guid.NewGuid().ToString("N")+".tmp")});
+            plans.Add(new Plan{Entry=e, Target=target, Bytes=payload[e.episodio], Existed=File.Exists(target), Backup=Path.Combine(backup, e.episodio.ToString(), e.file), Stage=Path.Combine(dir, ".TORVODEX-"+Guid.NewGuid().ToString("N")+".tmp")});
             log("Episodio verificado: "+e.episodio+" — "+e.cartella);
         }
         try {
@@ -94,7 +94,7 @@ public static class Engine {
                 using(var o = new FileStream(p.Stage, FileMode.CreateNew, FileAccess.Write)) o.Write(p.Bytes,0,p.Bytes.Length);
                 // Every staged copy is written and verified before any target is touched, so a
                 // disk-full or write error leaves the game unchanged.
-                if(!Equal(FileHash(p.Stage), p.E.sha256)) throw new IOException("Error al verificar la copia temporal.");
+                if(!Equal(FileHash(p.Stage), p.Entry.sha256)) throw new IOException("Error al verificar la copia temporal.");
             }
             for(int i=0;i<plans.Count;i++) { var p=plans[i];
                 // failAt forces an error before the given index to exercise rollback; -1 never
@@ -105,8 +105,8 @@ public static class Engine {
                 if(p.Existed){Directory.CreateDirectory(Path.GetDirectoryName(p.Backup));File.Replace(p.Stage,p.Target,p.Backup);}else File.Move(p.Stage,p.Target);
                 // Marked before the final hash check so a failed check still gets rolled back.
                 p.Applied=true;
-                if(!Equal(FileHash(p.Target),p.E.sha256)) throw new IOException("Error en la verificación final.");
-                log("Episodio actualizado: "+p.E.episodio);
+                if(!Equal(FileHash(p.Target),p.Entry.sha256)) throw new IOException("Error en la verificación final.");
+                log("Episodio actualizado: "+p.Entry.episodio);
             }
         } catch(Exception ex) {
             var problems=new List<string>();
